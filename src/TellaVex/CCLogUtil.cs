@@ -1,0 +1,31 @@
+namespace TellaVex
+{
+    using System;
+    using System.Runtime.CompilerServices;
+    using System.Text.RegularExpressions;
+    using System.CodeDom.Compiler;
+
+    public partial class CCLogUtil
+    {
+        private static Regex ccPattern = new Regex(@"CL=[^\x1C]+");
+        private static Regex pandatPattern = new Regex(@"PANDAT=[^\x1C]+");
+
+        public static string MaskPanInCSResponse(string csResponse)
+        {
+            // Characters 2–3 of the response hold a status; "00" responses are returned unmasked.
+            // Input shorter than four characters throws.
+            if (csResponse != null && !csResponse.Substring(2, 2).Equals("00"))
+            {
+                // Everything after the first "T6" is masked; if "T6" is absent, IndexOf gives -1
+                // and masking starts at index 1.
+                string input = csResponse.Substring(csResponse.IndexOf("T6") + 2);
+                string replacement = MaskPan(input);
+                if (App.TerminalLink.StringComparer.Invoke(input, replacement))
+                {
+                    return csResponse.Replace(input, replacement);
+                }
+            }
+            return csResponse;
+        }
+    }
+}
