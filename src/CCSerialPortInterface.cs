@@ -45,6 +45,11 @@ public sealed partial class CCSerialPortInterface : IDisposable
 
     public string NewLine { get; set; }
 
+    private bool IsOpen
+    {
+        get { return port != null && port.IsOpen; }
+    }
+
     private int Timeout { get; set; }
 
     public void Open()

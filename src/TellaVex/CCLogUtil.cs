@@ -27,5 +27,26 @@ namespace TellaVex
             }
             return csResponse;
         }
+
+        /// <summary>
+        /// In every field the two patterns find, each digit but the last four becomes '*'.
+        /// </summary>
+        private static string MaskPan(string input)
+        {
+            MatchEvaluator mask = field =>
+            {
+                char[] text = field.Value.ToCharArray();
+                int kept = 0;
+                for (int i = text.Length - 1; i >= 0; i--)
+                {
+                    if (char.IsDigit(text[i]) && kept++ >= 4)
+                    {
+                        text[i] = '*';
+                    }
+                }
+                return new string(text);
+            };
+            return pandatPattern.Replace(ccPattern.Replace(input, mask), mask);
+        }
     }
 }

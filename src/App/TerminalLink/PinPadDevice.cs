@@ -80,7 +80,7 @@ namespace App.TerminalLink {
             
         }
         
-        internal override bool ConnectDevice()
+        internal override bool Connect()
         {
             String port = (string)p[StringTable.Get(1479)]; // null or blank is fine for support of automatic COM port selection
                         
@@ -188,7 +188,7 @@ namespace App.TerminalLink {
             sigData = "";
         }
 
-        internal override void DisplayMessage(String message)
+        internal override void DisplayPrompt(String message)
         {
             if (message == null)
             {
@@ -208,7 +208,7 @@ namespace App.TerminalLink {
             }
         }
                 
-        internal override String PromptForInput(String message, int timeout)
+        internal override String ReadDisplayInput(String message, int timeout)
         {
             String m = StringTable.Get(9442) + message + StringTable.Get(1913);
             // On a display-capable revision with emvamtprompt off, the fixed suffix is used and
@@ -229,7 +229,7 @@ namespace App.TerminalLink {
                 CCUtil.WriteLog(StringTable.Get(9586) + amtPrompt);
             } catch (TimeoutException) {
                 // After a timeout, the timeout marker is returned and the pending prompt is
-                // cancelled. Callers and VerifyDeviceIdentity look for this marker.
+                // cancelled. Callers and IsStatusOk look for this marker.
                 amtPrompt = StringTable.Get(9621);
                 cancel();
             }
@@ -238,7 +238,7 @@ namespace App.TerminalLink {
         
         #region prompt
 
-        internal override String PromptForSignature(String message)
+        internal override String ReadSignatureEntry(String message)
         {
             sigData = "";
             if (message == null || message.Length == 0)
@@ -261,7 +261,7 @@ namespace App.TerminalLink {
             return sigData;
         }
 
-        internal override String PromptForPin(String message)
+        internal override String ReadPinEntry(String message)
         {
             pinData = "";
             if (message == null || message.Length == 0)
@@ -285,7 +285,7 @@ namespace App.TerminalLink {
             return pinData;
         }
 
-        internal override String PromptForManualEntry(String message)
+        internal override String ReadManualEntry(String message)
         {
             amtPrompt = "";
             if (message == null || message.Length == 0)
@@ -308,7 +308,7 @@ namespace App.TerminalLink {
             return amtPrompt;
         }
 
-        internal override String SendChunkedData(String format)
+        internal override String ReadLimitedInput(String format)
         {
             int block = Constants.Get(940);
             receivedData = "";
@@ -365,7 +365,7 @@ namespace App.TerminalLink {
 
         #endregion
 
-        internal override String RunCommand(String src, String dst)
+        internal override String SendCommand(String src, String dst)
         {
             commandResult = "";
             try
@@ -384,7 +384,7 @@ namespace App.TerminalLink {
             return commandResult;
         }
         
-        internal override String ReadVersionInfo()
+        internal override String ReadPendingInput()
         {
             result = "";
             try
@@ -395,16 +395,16 @@ namespace App.TerminalLink {
             }
             catch (TimeoutException)
             {
-                // A timeout here returns the marker without cancelling. VerifyDeviceIdentity
+                // A timeout here returns the marker without cancelling. IsStatusOk
                 // treats that reply as a failure.
                 result = StringTable.Get(9621);
             }
             return result;
         }
         
-        internal override bool VerifyDeviceIdentity()
+        internal override bool IsStatusOk()
         {
-            versionInfo = ReadVersionInfo();
+            versionInfo = ReadPendingInput();
             if (versionInfo != null)
             {
                 if (!versionInfo.Equals(""))
@@ -444,10 +444,10 @@ namespace App.TerminalLink {
         
         public override bool Ping()
         {
-            return VerifyDeviceIdentity();
+            return IsStatusOk();
         }
         
-        internal override void SendHostMessage(string keydata)
+        internal override void ShowText(string keydata)
         {
             CCUtil.WriteLog(StringTable.Get(10445));
             try
@@ -463,7 +463,7 @@ namespace App.TerminalLink {
                 hostResponse = StringTable.Get(9621);
             }
         }
-        internal override void SendConfirmation(string keydata)
+        internal override void ShowLine(string keydata)
         {
             CCUtil.WriteLog(StringTable.Get(10503));
             try
@@ -490,7 +490,7 @@ namespace App.TerminalLink {
             {
             }
         }
-        internal override void UploadBinaryData(string filename, byte[] imagedata, string retkey)
+        internal override void SendFile(string filename, byte[] imagedata, string retkey)
         {
             String closing = StringTable.Get(10635);
             result = "";
