@@ -45,7 +45,7 @@ namespace PanPad.Tests
     {
         public const string Token = "TOKEN-1";
         public const string Serial = "SN-1";
-        public const string Texts = "PanPadTexts";
+        public static readonly string Texts = "PanPadTexts";
         public readonly Customer Customer = new Customer();
         public readonly StandInTerminal Terminal;
         public readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
