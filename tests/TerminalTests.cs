@@ -30,25 +30,30 @@ namespace PanPad.Tests
         }
 
         [Theory, InlineData("serial"), InlineData("mux")]
-        public void CustomerEntriesComeBack(string link)
+        public void AmountComesBack(string link)
+        {
+            using (Rig rig = new Rig())
+            {
+                rig.Customer.Type("12.50");
+                TerminalController amount = Controller(rig.Connect(link), StringTable.Get(3306));
+                amount.Receive();
+                Assert.StartsWith("12.50", amount.Result);
+                Assert.Contains(StringTable.Get(9442) + StringTable.Get(3306), rig.Shown);
+            }
+        }
+
+        [Theory]
+        [InlineData("serial", "pin"), InlineData("serial", "signature"), InlineData("serial", "manual")]
+        [InlineData("mux", "pin"), InlineData("mux", "signature"), InlineData("mux", "manual")]
+        public void EntryComesBack(string link, string entry)
         {
             using (Rig rig = new Rig())
             {
                 IngenicoBase device = rig.Connect(link);
-                rig.Customer.Type("12.50");
-                rig.Customer.Type("PIN-BLOCK");
-                rig.Customer.Type("SIGNATURE");
-                rig.Customer.Type("4111111111111111=2512");
-                TerminalController amount = Controller(device, StringTable.Get(3306));
-                amount.Receive();
-                Assert.StartsWith("12.50", amount.Result.Replace(StringTable.Get(11280) + device.getConnectionID() + StringTable.Get(11283), ""));
-                Assert.StartsWith("PIN-BLOCK", device.ReadPinEntry(null));
-                Assert.StartsWith("SIGNATURE", device.ReadSignatureEntry(null));
-                Assert.StartsWith("4111111111111111=2512", device.ReadManualEntry(null));
-                Assert.Contains(StringTable.Get(3306), rig.Shown);
-                Assert.Contains(device.s.Lookup(CCStrings.DEVICE_PIN_ENTRY), rig.Shown);
-                Assert.Contains(device.s.Lookup(CCStrings.DEVICE_SIGNATURE_ENTRY), rig.Shown);
-                Assert.Contains(device.s.Lookup(CCStrings.DEVICE_MANUAL_ENTRY), rig.Shown);
+                rig.Customer.Type("ENTRY-1");
+                string answer = entry == "pin" ? device.ReadPinEntry(null) : entry == "signature" ? device.ReadSignatureEntry(null) : device.ReadManualEntry(null);
+                Assert.StartsWith("ENTRY-1", answer);
+                Assert.Contains(device.s.Lookup(entry == "pin" ? CCStrings.DEVICE_PIN_ENTRY : entry == "signature" ? CCStrings.DEVICE_SIGNATURE_ENTRY : CCStrings.DEVICE_MANUAL_ENTRY), rig.Shown);
             }
         }
 
