@@ -147,6 +147,7 @@ namespace PanPad.Tests
         public void WritesTheDebugLog()
         {
             string log = "tellavex_" + Environment.MachineName + ".log";
+            File.Delete(log);
             using (Rig rig = new Rig())
                 rig.Connect("mux", 5, StringTable.Get(931));
             Assert.Contains(StringTable.Get(285), File.ReadAllText(log));
