@@ -17,8 +17,7 @@ namespace App.TerminalLink.StandIn
     /// </summary>
     public class StandInTerminal
     {
-        public int RebootMilliseconds = 3000;
-
+        private const int RebootMilliseconds = 3000;
         private readonly string token;
         private readonly string status;
         private readonly string folder;
