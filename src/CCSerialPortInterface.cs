@@ -45,7 +45,7 @@ public sealed partial class CCSerialPortInterface : IDisposable
 
     public string NewLine { get; set; }
 
-    private bool IsOpen
+    public bool IsOpen
     {
         get { return port != null && port.IsOpen; }
     }
@@ -91,11 +91,11 @@ public sealed partial class CCSerialPortInterface : IDisposable
                 try
                 {
                     port.Close();
-                    port = Placeholders.NullPort;
                 }
                 catch
                 {
                 }
+                port = Placeholders.NullPort;
             }
         }
     }
@@ -143,8 +143,8 @@ public sealed partial class CCSerialPortInterface : IDisposable
                 {
                     port.BaseStream.BeginRead(exchange.Buffer, Constants.Get(44), (int)ArrayLengths.Get(exchange.Buffer), readCallback, exchange);
                     // Data is returned when pulsed; after a read error the callback also pulses,
-                    // so Data may be null.
-                    if (Monitor.Wait(exchange, timeout))
+                    // so Data may be null. The wait uses the port's read timeout set above.
+                    if (Monitor.Wait(exchange, port.ReadTimeout))
                     {
                         return exchange.Data;
                     }

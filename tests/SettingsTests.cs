@@ -63,11 +63,11 @@ namespace PanPad.Tests
         }
 
         [Fact]
-        public void TextMissingFromTheTableThrows()
+        public void TextMissingFromTheTableThrowsAndAnEmptyDefaultComesBack()
         {
             CCStrings strings = new CCStrings(Rig.Texts);
             Assert.Throws<ArgumentException>(() => strings.Lookup(StringTable.Get(1)));
-            Assert.Throws<ArgumentException>(() => strings.Lookup(CCStrings.APP_CONNECTED));
+            Assert.Equal("", strings.Lookup(CCStrings.APP_CONNECTED));
         }
 
         [Fact]

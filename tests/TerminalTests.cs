@@ -1,5 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Net.Sockets;
+using System.Reflection;
 using App.TerminalLink;
 using TellaVex;
 using Xunit;
@@ -29,13 +32,14 @@ namespace PanPad.Tests
             }
         }
 
-        [Theory, InlineData("serial"), InlineData("mux")]
-        public void AmountComesBack(string link)
+        /// <summary>An answer time of 0 seconds leaves the serial port's default timeout.</summary>
+        [Theory, InlineData("serial", 5), InlineData("mux", 5), InlineData("serial", 0)]
+        public void AmountComesBack(string link, int seconds)
         {
             using (Rig rig = new Rig())
             {
                 rig.Customer.Type("12.50");
-                TerminalController amount = Controller(rig.Connect(link), StringTable.Get(3306));
+                TerminalController amount = Controller(rig.Connect(link, seconds), StringTable.Get(3306));
                 amount.Receive();
                 Assert.StartsWith("12.50", amount.Result);
                 Assert.Contains(StringTable.Get(9442) + StringTable.Get(3306), rig.Shown);
@@ -130,6 +134,39 @@ namespace PanPad.Tests
             }
         }
 
+        [Fact]
+        public void UploadToATerminalThatDoesNotComeBackFails()
+        {
+            using (Rig rig = new Rig())
+            {
+                IngenicoBase device = rig.Connect("mux");
+                new System.Threading.Thread(() =>
+                {
+                    while (!rig.Shown.Contains("stored: "))
+                        System.Threading.Thread.Sleep(10);
+                    rig.Terminal.Stop();
+                }) { IsBackground = true }.Start();
+                rig.Device = null;
+                Assert.Throws<SocketException>(() => device.SendFile("image.bin", new byte[10], "KEY"));
+            }
+        }
+
+        /// <summary>Each upload may have as many packets refused as the settings allow.</summary>
+        [Fact]
+        public void EveryUploadGetsTheRetriesAllowed()
+        {
+            using (Rig rig = new Rig())
+            {
+                IngenicoBase device = rig.Connect("serial", 5, Rig.Line(1734, 1));
+                for (int upload = 0; upload < 2; upload++)
+                {
+                    rig.Terminal.RefusePackets = 1;
+                    device.SendFile("image.bin", new byte[10], "KEY");
+                }
+                Assert.Equal(new byte[10], File.ReadAllBytes(Path.Combine(rig.Folder, "image.bin")));
+            }
+        }
+
         [Theory, InlineData("serial"), InlineData("mux")]
         public void DisconnectReleasesTheTerminal(string link)
         {
@@ -140,6 +177,22 @@ namespace PanPad.Tests
                 device.disconnect();
                 Assert.False(device.IsConnected());
                 Assert.Contains(device.s.Lookup(CCStrings.DEVICE_NO_CONNECTION), rig.Shown);
+            }
+        }
+
+        [Fact]
+        public void DisconnectClosesThePortWhenTheTerminalDoesNotAnswer()
+        {
+            using (Rig rig = new Rig())
+            {
+                IngenicoBase device = rig.Connect("serial");
+                // An amount request that the customer leaves open keeps the terminal from answering.
+                device.SendWithTimeout(StringTable.Get(9442), 1);
+                rig.Device = null;
+                device.disconnect();
+                object comm = typeof(PinPadDevice).GetField("comm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(device);
+                object port = typeof(SerialPortWrapper).GetField("port", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(comm);
+                Assert.False(((CCSerialPortInterface)port).IsOpen);
             }
         }
 
@@ -161,6 +214,7 @@ namespace PanPad.Tests
                 string unreachable = rig.Settings("mux", 5, Rig.Line(1456, Path.Combine(rig.Folder, "ttyNone3")));
                 rig.Terminal.Stop();
                 Assert.Throws<IngenicoException>(() => TerminalConnector.connectIngenico(TerminalConnector.loadIniFile(unreachable)));
+                Assert.False(new SerialPortWrapper(new Hashtable()).TryOpen(Path.Combine(rig.Folder, "ttyNone3")));
             }
             using (Rig rig = new Rig())
             {

@@ -309,7 +309,7 @@ namespace TellaVex
                 text1 = _locStringLocaleMap.Get(key);
             }
             // A key with neither a usable override nor a default is an error for the caller. It is
-            // not returned as null or empty text.
+            // not returned as null; an empty default is returned as it is.
             if (text1 == null || text1.Length < Constants.Get(348))
             {
                 throw new ArgumentException(ErrorFormatter.Format(StringTable.Get(2071), key));

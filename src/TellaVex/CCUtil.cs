@@ -117,12 +117,12 @@ namespace TellaVex
                 if (merchantID.Equals("POSServer"))
                 {
                     if (prefsXML != null)
-                        requestMessageStr = requestMessageStr + "&prefsXML=" + prefsXML;
+                        requestMessageStr = requestMessageStr + "&prefsXML=" + HttpUtility.UrlEncode(prefsXML);
                     if (permXML != null)
-                        requestMessageStr = requestMessageStr + "&permXML=" + permXML;
+                        requestMessageStr = requestMessageStr + "&permXML=" + HttpUtility.UrlEncode(permXML);
 
                     if (userParam1 != null)
-                        requestMessageStr = requestMessageStr + "&userParam1=" + userParam1;
+                        requestMessageStr = requestMessageStr + "&userParam1=" + HttpUtility.UrlEncode(userParam1);
 
                     if (useMedia != null)
                     {
@@ -150,7 +150,8 @@ namespace TellaVex
                 if (webResponse == null)
                     return null;
 
-                return new StreamReader(webResponse.GetResponseStream()).ReadToEnd().Trim();
+                using (webResponse)
+                    return new StreamReader(webResponse.GetResponseStream()).ReadToEnd().Trim();
             }
             catch (Exception ex)
             {
@@ -212,13 +213,15 @@ namespace TellaVex
                 WriteLog("Logging REST Connection Error [" + wex.Message + "] to -> " + urlStr);
 
                 if (wex.Response != null)
-                    throw CreateTerminalException(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                    using (WebResponse errorResponse = wex.Response)
+                        throw CreateTerminalException(new StreamReader(errorResponse.GetResponseStream()).ReadToEnd());
                 else
                     throw wex;
             }
             catch (Exception ex)
             {
                 WriteLog("Failed REST Request[" + ex.Message);
+                throw;
             }
 
             finally
@@ -285,13 +288,15 @@ namespace TellaVex
             catch (WebException wex)
             {
                 if (wex.Response != null)
-                    throw CreateTerminalException(new StreamReader(wex.Response.GetResponseStream()).ReadToEnd());
+                    using (WebResponse errorResponse = wex.Response)
+                        throw CreateTerminalException(new StreamReader(errorResponse.GetResponseStream()).ReadToEnd());
                 else
                     throw wex;
             }
             catch (Exception ex)
             {
                 WriteLog(ex.Message);
+                throw;
             }
             finally
             {
@@ -370,7 +375,9 @@ namespace TellaVex
             string cceStr = ExtractBetween(errorXml, "devno");
             string codeStr = ExtractBetween(errorXml, "code");
             string messageStr = ExtractBetween(errorXml, "message");
-            return new IngenicoException(Convert.ToInt16(codeStr), messageStr);
+            short code;
+            short.TryParse(codeStr, out code);
+            return new IngenicoException(code, messageStr);
         }
 
         //Convert a byte array to a string
@@ -584,7 +591,7 @@ namespace TellaVex
                 Double = !Double;
             }
             // Our Final Check
-            if (sum % 10 == 0)
+            if (NumDigits > 0 && sum % 10 == 0)
                 return true;
             else
                 return false;

@@ -9,7 +9,8 @@ namespace TellaVex
 {
     /// <summary>
     /// Builds the pin pad connection from the settings table that loadIniFile returns. The text
-    /// table and the proxy are static, so every call replaces the values left by the previous one.
+    /// table and the proxy are static, so every call replaces the values left by the previous one,
+    /// and settings without a proxy leave none.
     /// </summary>
     public class TerminalConnector
     {
@@ -37,6 +38,7 @@ namespace TellaVex
 
             // A proxy is created only when both of these keys are present. If the third key is
             // absent, the flag text is passed in its place.
+            webProxy = null;
             if (p.Contains(StringTable.Get(363)))
             {
                 if (p.Contains(StringTable.Get(384)))

@@ -31,6 +31,9 @@ namespace App.TerminalLink.StandIn
         private readonly List<TcpListener> listeners = new List<TcpListener>();
         private DateTime silentUntil = DateTime.MinValue;
 
+        /// <summary>How many upload packets to refuse, as a noisy line would; each is sent again.</summary>
+        public int RefusePackets;
+
         // The upload in progress: file name, announced packet count and length, data so far.
         private string uploadName;
         private string uploadCount;
@@ -213,6 +216,11 @@ namespace App.TerminalLink.StandIn
             {
                 if (Field(frame, StringTable.Get(10826), StringTable.Get(10845)) != (uploadPackets + 1).ToString(format))
                     return StringTable.Get(6425);
+                if (RefusePackets > 0)
+                {
+                    RefusePackets--;
+                    return StringTable.Get(6425);
+                }
                 uploadPackets++;
                 uploadData.Append(Field(frame, StringTable.Get(10845), end));
                 return StringTable.Get(10826);

@@ -32,9 +32,10 @@ namespace App.TerminalLink
             // sent without the frame end), default timeout.
             { 284, 0 }, { 288, 1 }, { 292, 1 }, { 296, 1 }, { 300, 0 }, { 304, 5000 },
 
-            // CCStrings: resource set lookup flags, shortest usable text, substring start, the
-            // fill guard and the display maximum.
-            { 336, 1 }, { 340, 1 }, { 344, 1 }, { 348, 1 }, { 352, 0 }, { 356, 0 }, { 360, 64 },
+            // CCStrings: resource set lookup flags, shortest usable override and default (the
+            // app-connected default is empty), substring start, the fill guard and the display
+            // maximum.
+            { 336, 1 }, { 340, 1 }, { 344, 1 }, { 348, 0 }, { 352, 0 }, { 356, 0 }, { 360, 64 },
 
             // TerminalController: error code when not connected, default timeout.
             { 844, 1 }, { 848, 5000 },
@@ -51,13 +52,14 @@ namespace App.TerminalLink
             // Identity check.
             { 1092, 0 }, { 1096, 0 }, { 1100, 2 }, { 1104, 0 }, { 1108, 1 }, { 1112, 0 },
             // Upload: frame size and overheads, packet numbering, retries.
-            { 1116, 512 }, { 1120, 8 }, { 1124, 8 }, { 1128, 1 }, { 1132, 1 }, { 1176, 1 },
+            { 1116, 512 }, { 1120, 8 }, { 1124, 8 }, { 1128, 1 }, { 1132, 0 }, { 1176, 1 },
             { 1180, 1 }, { 1184, 0 }, { 1188, 1 }, { 1192, 0 }, { 1196, 1 }, { 1200, 1 },
             // Response timeout default, seconds to milliseconds, fallback, amount prompt mode.
             { 1204, 60000 }, { 1208, 1000 }, { 1212, 60000 }, { 1216, 0 }, { 1220, 1 },
 
             // PanPadTerminal: connect results, InputBox position (centred), waits, message
-            // parts, print limit, status results, reboot waits, timeouts, amount prompt mode.
+            // parts, print limit, status results, reboot waits, timeouts, amount prompt mode, the
+            // attempt limit that ends the reboot wait.
             { 1224, 0 }, { 1228, -1 }, { 1232, -1 }, { 1236, 0 }, { 1240, 0 }, { 1244, 0 },
             { 1248, 1 }, { 1252, 1 }, { 1256, 1 }, { 1260, 0 }, { 1264, 1 }, { 1268, 1 },
             { 1272, 1 }, { 1276, 4 }, { 1280, 0 }, { 1284, 1 }, { 1288, 2 }, { 1292, 3 },
@@ -66,7 +68,7 @@ namespace App.TerminalLink
             { 1332, 1 }, { 1336, 0 }, { 1340, 2 }, { 1344, 0 }, { 1348, 1 }, { 1352, -1 },
             { 1356, 0 }, { 1360, 2000 }, { 1364, 1000 }, { 1368, 1 },
             { 1372, 60000 }, { 1376, 1000 }, { 1380, 1000 }, { 1384, 5000 }, { 1388, 10000 },
-            { 1392, 1000 }, { 1396, 60000 }, { 1400, 0 }, { 1404, 1 },
+            { 1392, 1000 }, { 1396, 60000 }, { 1400, 0 }, { 1404, 1 }, { 1408, 30 },
         };
 
         public static int Get(int id)

@@ -361,7 +361,7 @@ namespace App.TerminalLink
                     statusBarCallbackHide();
                 }
                 // A binary transfer is followed by a terminal restart, so this call does not
-                // return until the terminal responds again.
+                // return until the terminal responds again, or throws when it does not.
                 WaitForReboot();
             } // }}}
             catch (System.Net.Sockets.SocketException ex)
@@ -382,10 +382,15 @@ namespace App.TerminalLink
             // restart so the loop does not reconnect to the session that is shutting down.
             System.Threading.Thread.Sleep(Constants.GetValue(1360));
             this.rebootResponse = "";
-            // Polls with no upper bound: if the terminal never answers with a non-empty reply,
-            // this loop never returns and the calling thread stays blocked here.
+            // Polls up to the attempt limit: a terminal that never answers with a non-empty
+            // reply fails the transfer like a lost link.
+            int attempts = Constants.GetValue(1408);
             while (true)
             { // {{{
+                if (attempts-- == 0)
+                {
+                    throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.TimedOut);
+                }
                 System.Threading.Thread.Sleep(Constants.GetValue(1364));
                 int state = this.link.Reconnect();
                 string message = StringFormatter.Format(StringTable.GetString(9261), s.Lookup(TellaVex.CCStrings.DEVICE_REBOOT), StringTable.GetString(1913));

@@ -128,9 +128,10 @@ namespace App.TerminalLink {
         {
             try { 
                 comm.Send(StringTable.Get(9261) + s.Lookup(CCStrings.DEVICE_NO_CONNECTION) + StringTable.Get(1913));
-                comm.Close();
             } catch (TimeoutException) {}
-            // initialized is reset and the log closed even when the farewell message timed out.
+            comm.Close();
+            // The port is closed, initialized reset and the log closed even when the farewell
+            // message timed out.
             initialized = (Constants.Get(880) != 0);
             CCUtil.CloseLog();
         }
@@ -493,15 +494,17 @@ namespace App.TerminalLink {
         internal override void SendFile(string filename, byte[] imagedata, string retkey)
         {
             String closing = StringTable.Get(10635);
+            int retries = rebootCounter;
             result = "";
             try
             {
                 String data = Convert.ToBase64String(imagedata);
                 String ud = StringTable.Get(10648);
                 int psize = Constants.Get(1116) - ud.Length - Constants.Get(1120) - Constants.Get(1124) - Constants.Get(1128);
-                // The packet count comes from the Base64 length divided by psize plus a fixed
-                // addition. psize is the frame size minus the header text and fixed overheads.
-                int numpackets = (int)(Math.Ceiling((double) (data.Length / psize)) + Constants.Get(1132)); 
+                // The packet count comes from the Base64 length divided by psize, rounded up, plus
+                // a fixed addition. psize is the frame size minus the header text and fixed
+                // overheads.
+                int numpackets = (int)(Math.Ceiling((double) data.Length / psize) + Constants.Get(1132)); 
                 // The announcement carries the filename, packet count, total Base64 length and
                 // retkey. A reply containing the failure marker aborts the upload before any
                 // packet is sent.
@@ -547,11 +550,10 @@ namespace App.TerminalLink {
                         }
                         if (result == null || result.Equals("") || result.Contains(StringTable.Get(6425)) || result.Contains(StringTable.Get(7640)))
                         {
-                            // rebootCounter is a field set only in the constructor, so this retry
-                            // budget is shared by every packet and every upload made through this
-                            // instance, not reset per packet.
-                            rebootCounter = rebootCounter - Constants.Get(1188);
-                            if (rebootCounter < Constants.Get(1192))
+                            // Each upload starts with the budget set in the constructor, shared by
+                            // all of its packets, not reset per packet.
+                            retries = retries - Constants.Get(1188);
+                            if (retries < Constants.Get(1192))
                             {
                                 throw new Exception();
                             }

@@ -51,7 +51,8 @@ namespace App.TerminalLink
             {
                 return Constants.Get(284) != 0;
             }
-            return Constants.Get(288) != 0;
+            // Open swallows its own failures, so whether the port opened is read from IsOpen.
+            return port.IsOpen ? Constants.Get(288) != 0 : Constants.Get(284) != 0;
         }
 
         public string Send(string msg)
@@ -65,8 +66,8 @@ namespace App.TerminalLink
         }
 
         /// <summary>
-        /// The port's NewLine is cleared only for this one send and then restored. If port.Send
-        /// throws, the restore is skipped and the cleared value stays.
+        /// The port's NewLine is cleared only for this one send and then restored, even when
+        /// port.Send throws.
         /// </summary>
         public string Send(string msg, int sendTimeout, bool useNewLine)
         {
@@ -75,9 +76,14 @@ namespace App.TerminalLink
             {
                 port.NewLine = "";
             }
-            string toRet = port.Send(msg, Constants.Get(300) != 0, sendTimeout);
-            port.NewLine = temp;
-            return toRet;
+            try
+            {
+                return port.Send(msg, Constants.Get(300) != 0, sendTimeout);
+            }
+            finally
+            {
+                port.NewLine = temp;
+            }
         }
 
         public void Close()

@@ -188,7 +188,7 @@ namespace App.TerminalLink
             string data = Convert.ToBase64String(bytes);
             string format = StringTable.Get(10739);
             int size = Constants.Get(1116) - StringTable.Get(10648).Length - Constants.Get(1120) - Constants.Get(1124) - Constants.Get(1128);
-            int count = data.Length / size + Constants.Get(1132);
+            int count = (data.Length + size - 1) / size + Constants.Get(1132);
             Accepted(Send(StringTable.Get(10691) + name + StringTable.Get(10720) + count.ToString(format) + StringTable.Get(10748) + data.Length + StringTable.Get(10765) + key + StringTable.Get(1913)));
             if (statusShow != null)
                 statusShow(count);
