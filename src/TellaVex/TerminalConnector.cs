@@ -84,9 +84,9 @@ namespace TellaVex
             string line3 = StringTable.Get(783);
             if (!File.Exists(iniFileName))
                 return null;
-            // The reader is closed only on the normal path. An exception during parsing leaves the
+            // The file is read whole and closed at once, so an exception during parsing leaves no
             // file handle open.
-            StreamReader reader = new StreamReader(iniFileName);
+            StringReader reader = new StringReader(File.ReadAllText(iniFileName));
             Hashtable iniSettings = new Hashtable();
 
             while (reader.Peek() != Constants.Get(260))
