@@ -95,7 +95,7 @@ public sealed partial class CCSerialPortInterface : IDisposable
                 catch
                 {
                 }
-                port = Placeholders.NullPort;
+                port = null;
             }
         }
     }
@@ -132,8 +132,8 @@ public sealed partial class CCSerialPortInterface : IDisposable
             }
             // The write exchange carries its own buffer; completion is not awaited, so the read
             // below may start before the write finishes.
-            AsyncExchange exchange = new AsyncExchange(port, Encoding.ASCII.GetBytes(ErrorFormatter.Invoke(command, NewLine)), NewLine);
-            port.BaseStream.BeginWrite(exchange.Buffer, Constants.Get(40), (int)ArrayLengths.Get(exchange.Buffer), writeCallback, exchange);
+            AsyncExchange exchange = new AsyncExchange(port, Encoding.ASCII.GetBytes(command + NewLine), NewLine);
+            port.BaseStream.BeginWrite(exchange.Buffer, Constants.Get(40), exchange.Buffer.Length, writeCallback, exchange);
             if (waitForResponse)
             {
                 exchange = new AsyncExchange(port, NewLine);
@@ -141,7 +141,7 @@ public sealed partial class CCSerialPortInterface : IDisposable
                 // Monitor.Wait starts listening; Wait releases the lock while waiting.
                 lock (exchange)
                 {
-                    port.BaseStream.BeginRead(exchange.Buffer, Constants.Get(44), (int)ArrayLengths.Get(exchange.Buffer), readCallback, exchange);
+                    port.BaseStream.BeginRead(exchange.Buffer, Constants.Get(44), exchange.Buffer.Length, readCallback, exchange);
                     // Data is returned when pulsed; after a read error the callback also pulses,
                     // so Data may be null. The wait uses the port's read timeout set above.
                     if (Monitor.Wait(exchange, port.ReadTimeout))
@@ -182,8 +182,8 @@ public sealed partial class CCSerialPortInterface : IDisposable
                     // The whole accumulated response is reread each time, so a terminator split
                     // across reads is still found.
                     exchange.ResponseStream.Seek(Constants.Get(52), (SeekOrigin)Constants.Get(56));
-                    byte[] data = ByteBuffers.Create(checked((int)exchange.ResponseStream.Length));
-                    exchange.ResponseStream.Read(data, Constants.Get(60), (int)ArrayLengths.Get(data));
+                    byte[] data = new byte[checked((int)exchange.ResponseStream.Length)];
+                    exchange.ResponseStream.Read(data, Constants.Get(60), data.Length);
                     string text = Encoding.ASCII.GetString(data);
                     // Completion requires the text to end with the terminator; otherwise another
                     // read is chained onto the same exchange.
@@ -194,7 +194,7 @@ public sealed partial class CCSerialPortInterface : IDisposable
                     }
                     else
                     {
-                        exchange.Port.BaseStream.BeginRead(exchange.Buffer, Constants.Get(64), (int)ArrayLengths.Get(exchange.Buffer), readCallback, exchange);
+                        exchange.Port.BaseStream.BeginRead(exchange.Buffer, Constants.Get(64), exchange.Buffer.Length, readCallback, exchange);
                     }
                 }
             }
@@ -236,7 +236,7 @@ public sealed partial class CCSerialPortInterface : IDisposable
         public AsyncExchange(SerialPort port)
         {
             Port = port;
-            Buffer = ByteBuffers.Create(Constants.Get(1912));
+            Buffer = new byte[Constants.Get(1912)];
         }
 
         public AsyncExchange(SerialPort port, string terminator) : this(port)

@@ -20,7 +20,7 @@ namespace TellaVex
                 // and masking starts at index 1.
                 string input = csResponse.Substring(csResponse.IndexOf("T6") + 2);
                 string replacement = MaskPan(input);
-                if (App.TerminalLink.StringComparer.Invoke(input, replacement))
+                if (!input.Equals(replacement))
                 {
                     return csResponse.Replace(input, replacement);
                 }

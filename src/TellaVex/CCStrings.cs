@@ -196,14 +196,14 @@ namespace TellaVex
             {
                 string local1 = resourcefile;
                 string text2 = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                IDictionaryEnumerator enumerator = ResourceManager.CreateFileBasedResourceManager(local1, text2, ResourceReaderType.ResourceSetType).GetResourceSet(CultureInfo.CurrentUICulture, Constants.Get(336) != 0, Constants.Get(340) != 0).GetEnumerator();
+                IDictionaryEnumerator enumerator = ResourceManager.CreateFileBasedResourceManager(local1, text2, typeof(ResourceSet)).GetResourceSet(CultureInfo.CurrentUICulture, Constants.Get(336) != 0, Constants.Get(340) != 0).GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
                     {
-                        DictionaryEntry entry = DictionaryEntryConverter.FromObject(enumerator.Current);
-                        string text3 = ParamReader.ToText(entry.Key);
-                        string text4 = ParamReader.ToText(entry.Value);
+                        DictionaryEntry entry = (DictionaryEntry)enumerator.Current;
+                        string text3 = entry.Key as string;
+                        string text4 = entry.Value as string;
                         // Add appends rather than replaces, so a repeated key would later come
                         // back as a comma-joined value.
                         _smsLocaleStrings.Add(text3, text4);
@@ -213,7 +213,7 @@ namespace TellaVex
                 {
                     // The enumerator is disposed only if it implements IDisposable, even when
                     // reading stops with an exception.
-                    IDisposable disposable = DisposableHelper.AsDisposable(enumerator);
+                    IDisposable disposable = enumerator as IDisposable;
                     if (disposable != null)
                     {
                         disposable.Dispose();
@@ -312,7 +312,7 @@ namespace TellaVex
             // not returned as null; an empty default is returned as it is.
             if (text1 == null || text1.Length < Constants.Get(348))
             {
-                throw new ArgumentException(ErrorFormatter.Format(StringTable.Get(2071), key));
+                throw new ArgumentException(StringTable.Get(2071) + key);
             }
             // The replacement runs before truncation, so the length limit applies to the text as
             // shown.

@@ -34,7 +34,7 @@ namespace TellaVex
             CCUtil.WriteLog(StringTable.Get(285));
             // The text lookup has to be built before either device is created, because both
             // constructors and the start-up prompt receive it.
-            strings = new CCStrings(ParamReader.AsString(p[StringTable.Get(344)]));
+            strings = new CCStrings(p[StringTable.Get(344)] as string);
 
             // A proxy is created only when both of these keys are present. If the third key is
             // absent, the flag text is passed in its place.
@@ -186,11 +186,11 @@ namespace TellaVex
             iniSettings.Add(StringTable.Get(1870), line1);
             // The port mode stored under this key is the file value wrapped between two fixed
             // pieces of text. SerialPortWrapper reads it back from the same key.
-            iniSettings.Add(StringTable.Get(1883), StringFormatter.Concat(StringTable.Get(1900), line3, StringTable.Get(1913)));
+            iniSettings.Add(StringTable.Get(1883), StringTable.Get(1900) + line3 + StringTable.Get(1913));
             reader.Close();
             if (iniSettings[StringTable.Get(819)] == null || iniSettings[StringTable.Get(819)].Equals(""))
             {
-                Object[] item = MessageBuilder.Create(Constants.Get(264));
+                Object[] item = new Object[Constants.Get(264)];
                 item[Constants.Get(268)] = StringTable.Get(1918);
                 item[Constants.Get(272)] = iniSettings[StringTable.Get(819)];
                 item[Constants.Get(276)] = StringTable.Get(1995);

@@ -39,12 +39,12 @@ namespace App.TerminalLink
                         // the defaults together.
                         this.connectTimeout = System.Convert.ToInt16(p[StringTable.GetString(1370)]) * Constants.GetValue(1376);
                         this.readTimeout = System.Convert.ToInt16(p[StringTable.GetString(1418)]) * Constants.GetValue(1380);
-                        TellaVex.CCUtil.WriteLog(LogFormatter.Format(StringTable.GetString(11476), p[StringTable.GetString(1370)]));
-                        TellaVex.CCUtil.WriteLog(LogFormatter.Format(StringTable.GetString(11549), p[StringTable.GetString(1418)]));
+                        TellaVex.CCUtil.WriteLog(StringTable.GetString(11476) + p[StringTable.GetString(1370)]);
+                        TellaVex.CCUtil.WriteLog(StringTable.GetString(11549) + p[StringTable.GetString(1418)]);
                     }
                     catch (System.Exception ex)
                     {
-                        TellaVex.CCUtil.WriteLog(ErrorFormatter.Format(StringTable.GetString(11628), ex.Message));
+                        TellaVex.CCUtil.WriteLog(StringTable.GetString(11628) + ex.Message);
                         this.connectTimeout = Constants.GetValue(1384);
                         this.readTimeout = Constants.GetValue(1388);
                     }
@@ -58,11 +58,11 @@ namespace App.TerminalLink
                     // absent, the terminal-specific value assigned at the top of the constructor
                     // stays.
                     this.responseTimeout = System.Convert.ToInt16(p[StringTable.GetString(1793)]) * Constants.GetValue(1392);
-                    TellaVex.CCUtil.WriteLog(LogFormatter.Format(StringTable.GetString(10891), p[StringTable.GetString(1793)]));
+                    TellaVex.CCUtil.WriteLog(StringTable.GetString(10891) + p[StringTable.GetString(1793)]);
                 }
                 catch (System.Exception ex)
                 {
-                    TellaVex.CCUtil.WriteLog(ErrorFormatter.Format(StringTable.GetString(10952), ex.Message));
+                    TellaVex.CCUtil.WriteLog(StringTable.GetString(10952) + ex.Message);
                     this.responseTimeout = Constants.GetValue(1396);
                 }
             } // }}}
@@ -82,9 +82,9 @@ namespace App.TerminalLink
         /// <summary> Connect to the terminal and initialise it for use. </summary>
         internal override bool Connect()
         { // {{{
-            string address = ParamReader.ReadString(p[StringTable.GetString(1162)]);
+            string address = p[StringTable.GetString(1162)] as string;
             int port = System.Convert.ToInt32(p[StringTable.GetString(1192)]);
-            string token = ParamReader.ReadString(p[StringTable.GetString(1208)]);
+            string token = p[StringTable.GetString(1208)] as string;
             // The port has already been converted to an int, so only the zero check can catch a
             // missing port. A missing key throws before this point instead of returning false.
             if (address == null || address.Equals("") || port == 0 || port.Equals(""))
@@ -122,7 +122,7 @@ namespace App.TerminalLink
             // The response tag includes this connection's id. Every reader strips it from replies,
             // so it must be set here before any entry method is called. Until then the
             // terminal-specific default from the constructor is used.
-            this.responseTag = StringFormatter.Format(StringTable.GetString(11280), this.link.GetConnectionId(), StringTable.GetString(11283));
+            this.responseTag = StringTable.GetString(11280) + this.link.GetConnectionId() + StringTable.GetString(11283);
             this.connectionID = this.link.GetConnectionId();
             this.link.SetStatusCallbacks(this.statusBarCallbackShow, this.statusBarCallbackHide, this.statusBarCallbackUpdate);
             this.TMUX = Constants.GetValue(1248) != 0;
@@ -133,7 +133,7 @@ namespace App.TerminalLink
         { // {{{
             // The no-connection message is posted before the socket is closed, so the terminal
             // shows that it has been released.
-            string response = this.link.Post(StringFormatter.Format(StringTable.GetString(11286), this.s.Lookup(TellaVex.CCStrings.DEVICE_NO_CONNECTION), StringTable.GetString(1913)), Constants.GetValue(1256) != 0);
+            string response = this.link.Post(StringTable.GetString(11286) + this.s.Lookup(TellaVex.CCStrings.DEVICE_NO_CONNECTION) + StringTable.GetString(1913), Constants.GetValue(1256) != 0);
             this.link.Close();
             this.initialized = Constants.GetValue(1260) != 0;
             TellaVex.CCUtil.CloseLog();
@@ -141,8 +141,8 @@ namespace App.TerminalLink
         /// <summary> Print a message on the terminal's status bar. If prompt is null replace it with the default prompt. </summary>
         internal override void DisplayPrompt(String prompt)
         { // {{{
-            if (prompt == null) { prompt = this.defaultPrompt == null ? StringFormatter.Format(this.s.Lookup(TellaVex.CCStrings.DEVICE_DEFAULT_PROMPT), StringTable.GetString(2117), this.getConnectionID()) : this.defaultPrompt; }
-            string message = StringFormatter.Format(StringTable.GetString(9261), prompt, StringTable.GetString(1913));
+            if (prompt == null) { prompt = this.defaultPrompt == null ? this.s.Lookup(TellaVex.CCStrings.DEVICE_DEFAULT_PROMPT) + StringTable.GetString(2117) + this.getConnectionID() : this.defaultPrompt; }
+            string message = StringTable.GetString(9261) + prompt + StringTable.GetString(1913);
             // Before initialisation the prompt goes through Send rather than Post.
             if (initialized)
             { // {{{
@@ -154,17 +154,17 @@ namespace App.TerminalLink
         /// <summary> Ask for an amount on the terminal. A prompt can be supplied which is printed somewhere on the screen; it should not have leading or training spaces. Passing a null prompt means no prompt will be displayed. An amount is returned. </summary>
         internal override string ReadDisplayInput(string prompt, int cancelpermitted)
         { // {{{
-            string message = StringFormatter.Format(StringTable.GetString(9442), prompt, StringTable.GetString(1913));
+            string message = StringTable.GetString(9442) + prompt + StringTable.GetString(1913);
             // With the amount prompt off and a terminal at or above the display revision, the
             // extra suffix is appended and the cancel flag is ignored. The cancel value is
             // embedded only when this branch is not taken.
             if (this.emvamtprompt == false && this.getPanPadVersion() >= TellaVex.IngenicoBase.REVISION_DISPLAY)
             { // {{{
-                message = ErrorFormatter.Format(message, StringTable.GetString(9477));
+                message = message + StringTable.GetString(9477);
             } // }}}
             else if (cancelpermitted >= Constants.GetValue(1272))
             {
-                object[] parts = MessageBuilder.Create(Constants.GetValue(1276)); parts[Constants.GetValue(1280)] = message; parts[Constants.GetValue(1284)] = StringTable.GetString(9534); parts[Constants.GetValue(1288)] = cancelpermitted; parts[Constants.GetValue(1292)] = StringTable.GetString(1913); message = string.Concat(parts);
+                object[] parts = new object[Constants.GetValue(1276)]; parts[Constants.GetValue(1280)] = message; parts[Constants.GetValue(1284)] = StringTable.GetString(9534); parts[Constants.GetValue(1288)] = cancelpermitted; parts[Constants.GetValue(1292)] = StringTable.GetString(1913); message = string.Concat(parts);
             }
             this.entryResponse = this.link.Send(message, this.responseTimeout);
             // A null or empty reply is treated as a timeout, so a cancel is sent so the terminal
@@ -188,7 +188,7 @@ namespace App.TerminalLink
             {
                 prompt = this.s.Lookup(TellaVex.CCStrings.DEVICE_SIGNATURE_ENTRY);
             }
-            this.signatureResponse = this.link.Send(StringFormatter.Format(StringTable.GetString(9646), prompt, StringTable.GetString(1913)), this.responseTimeout);
+            this.signatureResponse = this.link.Send(StringTable.GetString(9646) + prompt + StringTable.GetString(1913), this.responseTimeout);
             if (this.signatureResponse == null || this.signatureResponse.Equals(""))
             { // {{{
                 SendWithTimeout(StringTable.GetString(8136));
@@ -206,7 +206,7 @@ namespace App.TerminalLink
             {
                 prompt = this.s.Lookup(TellaVex.CCStrings.DEVICE_PIN_ENTRY);
             }
-            this.pinResponse = this.link.Send(StringFormatter.Format(StringTable.GetString(11321), prompt, StringTable.GetString(1913)), this.responseTimeout);
+            this.pinResponse = this.link.Send(StringTable.GetString(11321) + prompt + StringTable.GetString(1913), this.responseTimeout);
             if (this.pinResponse == null || this.pinResponse.Equals(""))
             { // {{{
                 SendWithTimeout(StringTable.GetString(8136));
@@ -224,7 +224,7 @@ namespace App.TerminalLink
             {
                 prompt = this.s.Lookup(TellaVex.CCStrings.DEVICE_MANUAL_ENTRY);
             }
-            this.entryResponse = this.link.Send(StringFormatter.Format(StringTable.GetString(11354), prompt, StringTable.GetString(1913)), this.responseTimeout);
+            this.entryResponse = this.link.Send(StringTable.GetString(11354) + prompt + StringTable.GetString(1913), this.responseTimeout);
             if (this.entryResponse == null || this.entryResponse.Equals(""))
             { // {{{
                 //try to cancel
@@ -265,7 +265,7 @@ namespace App.TerminalLink
             {
                 return "";
             }
-            string result = this.link.Send(StringFormatter.Format(StringTable.GetString(9925), ticket, StringTable.GetString(1913)), this.responseTimeout);
+            string result = this.link.Send(StringTable.GetString(9925) + ticket + StringTable.GetString(1913), this.responseTimeout);
             if (result == null || result.Equals(""))
             { // {{{
                 //try to cancel
@@ -280,8 +280,8 @@ namespace App.TerminalLink
             // The parts are joined in a fixed order: header, prompt, separator, message,
             // terminator. The indices come from configuration, so they must stay distinct and
             // within the array size.
-            string[] parts = StringArrayFactory.Create(Constants.GetValue(1308)); parts[Constants.GetValue(1312)] = StringTable.GetString(10155); parts[Constants.GetValue(1316)] = prompt; parts[Constants.GetValue(1320)] = StringTable.GetString(10198); parts[Constants.GetValue(1324)] = message; parts[Constants.GetValue(1328)] = StringTable.GetString(1913);
-            string result = target.Send(ArgumentJoiner.Join(parts), this.responseTimeout);
+            string[] parts = new string[Constants.GetValue(1308)]; parts[Constants.GetValue(1312)] = StringTable.GetString(10155); parts[Constants.GetValue(1316)] = prompt; parts[Constants.GetValue(1320)] = StringTable.GetString(10198); parts[Constants.GetValue(1324)] = message; parts[Constants.GetValue(1328)] = StringTable.GetString(1913);
+            string result = target.Send(string.Concat(parts), this.responseTimeout);
             if (result == null || result.Equals(""))
             { // {{{
                 //try to cancel
@@ -368,7 +368,7 @@ namespace App.TerminalLink
             { // {{{
                 /* rethrow after adding to debug log */
                 if (statusBarCallbackHide != null) { statusBarCallbackHide(); }
-                TellaVex.CCUtil.WriteLog(ErrorFormatter.Format(StringTable.GetString(11410), ex.Message));
+                TellaVex.CCUtil.WriteLog(StringTable.GetString(11410) + ex.Message);
                 // The status line is hidden before the exception is rethrown. Rethrowing with
                 // "throw ex" resets the stack trace to this method.
                 throw ex;
@@ -393,7 +393,7 @@ namespace App.TerminalLink
                 }
                 System.Threading.Thread.Sleep(Constants.GetValue(1364));
                 int state = this.link.Reconnect();
-                string message = StringFormatter.Format(StringTable.GetString(9261), s.Lookup(TellaVex.CCStrings.DEVICE_REBOOT), StringTable.GetString(1913));
+                string message = StringTable.GetString(9261) + s.Lookup(TellaVex.CCStrings.DEVICE_REBOOT) + StringTable.GetString(1913);
                 // Only a non-empty reply counts as the terminal being back; a null or empty reply
                 // from a half-started terminal keeps the loop going.
                 this.rebootResponse = this.link.Post(message, Constants.GetValue(1368) != 0);

@@ -20,7 +20,7 @@ namespace App.TerminalLink
             this.parameters = parameters;
 
             if (parameters.Contains(StringTable.Get(1883)))
-                port_mode = ParamReader.AsString(parameters[StringTable.Get(1883)]);
+                port_mode = parameters[StringTable.Get(1883)] as string;
             if (parameters.Contains(StringTable.Get(2044)))
                 timeout = Convert.ToInt32(parameters[StringTable.Get(2044)]);
         }

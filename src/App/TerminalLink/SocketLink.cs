@@ -33,7 +33,7 @@ namespace App.TerminalLink
             this.connectTimeout = connectTimeout;
             this.readTimeout = readTimeout;
             if (settings.Contains(StringTable.Get(1883)))
-                newLine = ParamReader.AsString(settings[StringTable.Get(1883)]);
+                newLine = settings[StringTable.Get(1883)] as string;
         }
 
         /// <summary>
