@@ -76,8 +76,7 @@ namespace App.TerminalLink
                     amountPromptEnabled = true;
                 }
             } // }}}
-            int bn = amountPromptEnabled ? Constants.GetValue(1404) : Constants.GetValue(1400);
-            this.emvamtprompt = bn != 0;
+            this.emvamtprompt = (amountPromptEnabled ? Constants.GetValue(1404) : Constants.GetValue(1400)) != 0;
         }
         /// <summary> Connect to the terminal and initialise it for use. </summary>
         internal override bool Connect()
@@ -133,7 +132,7 @@ namespace App.TerminalLink
         { // {{{
             // The no-connection message is posted before the socket is closed, so the terminal
             // shows that it has been released.
-            string response = this.link.Post(StringTable.GetString(11286) + this.s.Lookup(TellaVex.CCStrings.DEVICE_NO_CONNECTION) + StringTable.GetString(1913), Constants.GetValue(1256) != 0);
+            this.link.Post(StringTable.GetString(11286) + this.s.Lookup(TellaVex.CCStrings.DEVICE_NO_CONNECTION) + StringTable.GetString(1913), Constants.GetValue(1256) != 0);
             this.link.Close();
             this.initialized = Constants.GetValue(1260) != 0;
             TellaVex.CCUtil.CloseLog();
@@ -146,10 +145,10 @@ namespace App.TerminalLink
             // Before initialisation the prompt goes through Send rather than Post.
             if (initialized)
             { // {{{
-                string posted = this.link.Post(message, Constants.GetValue(1264) != 0);
+                this.link.Post(message, Constants.GetValue(1264) != 0);
                 return;
             } // }}}
-            string sent = this.link.Send(message, Constants.GetValue(1268) != 0);
+            this.link.Send(message, Constants.GetValue(1268) != 0);
         } // }}}
         /// <summary> Ask for an amount on the terminal. A prompt can be supplied which is printed somewhere on the screen; it should not have leading or training spaces. Passing a null prompt means no prompt will be displayed. An amount is returned. </summary>
         internal override string ReadDisplayInput(string prompt, int cancelpermitted)
@@ -249,12 +248,12 @@ namespace App.TerminalLink
         /// <summary> Asynchronously display text on the terminal. This takes one parameter - the text to be displayed.</summary>
         internal override void ShowText(string text)
         { // {{{
-            string response = this.link.Send(text, Constants.GetValue(1296) != 0);
+            this.link.Send(text, Constants.GetValue(1296) != 0);
         } // }}}
         /// <summary> Asynchronously print text on the terminal. This takes one parameter - the text to be printed.</summary>
         internal override void ShowLine(string ticket)
         { // {{{
-            string response = this.link.Send(ticket, Constants.GetValue(1300) != 0);
+            this.link.Send(ticket, Constants.GetValue(1300) != 0);
         } // }}}
         /// <summary> Synchronously print text on the terminal. This takes one parameter - the text to be printed.</summary>
         internal override string ReadLimitedInput(string ticket)
@@ -276,12 +275,11 @@ namespace App.TerminalLink
         /// <summary> Synchronously sends a message to the terminal and returns the response. </summary>
         internal override string SendCommand(string prompt, string message)
         { // {{{
-            SocketLink target = this.link;
             // The parts are joined in a fixed order: header, prompt, separator, message,
             // terminator. The indices come from configuration, so they must stay distinct and
             // within the array size.
             string[] parts = new string[Constants.GetValue(1308)]; parts[Constants.GetValue(1312)] = StringTable.GetString(10155); parts[Constants.GetValue(1316)] = prompt; parts[Constants.GetValue(1320)] = StringTable.GetString(10198); parts[Constants.GetValue(1324)] = message; parts[Constants.GetValue(1328)] = StringTable.GetString(1913);
-            string result = target.Send(string.Concat(parts), this.responseTimeout);
+            string result = this.link.Send(string.Concat(parts), this.responseTimeout);
             if (result == null || result.Equals(""))
             { // {{{
                 //try to cancel
@@ -294,7 +292,7 @@ namespace App.TerminalLink
         { // {{{
             // The cancel uses its own cancel timeout rather than the response timeout, so a hung
             // terminal does not delay the caller for a full entry period.
-            string response = this.link.Send(cancelPrompt, this.canceltimeout);
+            this.link.Send(cancelPrompt, this.canceltimeout);
         } // }}}
         internal override bool IsStatusOk()
         {
@@ -343,7 +341,7 @@ namespace App.TerminalLink
             // and only once no usable notification has arrived.
             if (this.link.PendingMessageCount() == Constants.GetValue(1352))
             { // {{{
-                System.Net.Sockets.Socket socket = this.link.Reopen();
+                this.link.Reopen();
             } // }}}
             return Constants.GetValue(1356) != 0;
         } // }}}
@@ -355,7 +353,7 @@ namespace App.TerminalLink
                 // stop, set and clear status line in order to clear possible stale status line
                 // on application if there's an unhandled exception above this call.
                 link.SetStatusCallbacks(statusBarCallbackShow, statusBarCallbackHide, statusBarCallbackUpdate);
-                string response = link.SendBinary(statusprompt, request, allowedresponses);
+                link.SendBinary(statusprompt, request, allowedresponses);
                 if (statusBarCallbackHide != null)
                 {
                     statusBarCallbackHide();
@@ -392,7 +390,7 @@ namespace App.TerminalLink
                     throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.TimedOut);
                 }
                 System.Threading.Thread.Sleep(Constants.GetValue(1364));
-                int state = this.link.Reconnect();
+                this.link.Reconnect();
                 string message = StringTable.GetString(9261) + s.Lookup(TellaVex.CCStrings.DEVICE_REBOOT) + StringTable.GetString(1913);
                 // Only a non-empty reply counts as the terminal being back; a null or empty reply
                 // from a half-started terminal keeps the loop going.

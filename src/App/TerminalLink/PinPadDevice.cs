@@ -117,7 +117,7 @@ namespace App.TerminalLink {
                 CCUtil.WriteLog(StringTable.Get(9214));
                 return Constants.Get(872) != 0;
             }
-            connectionID = port.ToString();
+            connectionID = port;
             forcecancel();
             COM = (Constants.Get(876) != 0);
             // The connection counts as established only if the identity check returns true.
@@ -484,7 +484,7 @@ namespace App.TerminalLink {
             try
             {
                 // Uses canceltimeout, and the reply is discarded.
-                string answer = comm.Send(keydata, canceltimeout);
+                comm.Send(keydata, canceltimeout);
                 CCUtil.WriteLog(StringTable.Get(10604));
             }
             catch (TimeoutException)
