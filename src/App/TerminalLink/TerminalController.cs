@@ -1,10 +1,10 @@
 namespace App.TerminalLink {
     internal class TerminalController {
-        public string InputData; /*String*/
-        public string Parameter; /*String*/
-        public TellaVex.IngenicoBase Terminal; /*IngenicoBase*/
-        public string Result; /*String*/
-        public TellaVex.TellaVexException LastError; /*TellaVexException*/
+        public string InputData;
+        public string Parameter;
+        public TellaVex.IngenicoBase Terminal;
+        public string Result;
+        public TellaVex.TellaVexException LastError;
         public int Timeout = Constants.GetInt(848);
         public TerminalController() {
         }
