@@ -194,19 +194,18 @@ namespace TellaVex
             // map.
             try
             {
-                string local1 = resourcefile;
-                string text2 = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                IDictionaryEnumerator enumerator = ResourceManager.CreateFileBasedResourceManager(local1, text2, typeof(ResourceSet)).GetResourceSet(CultureInfo.CurrentUICulture, Constants.Get(336) != 0, Constants.Get(340) != 0).GetEnumerator();
+                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                IDictionaryEnumerator enumerator = ResourceManager.CreateFileBasedResourceManager(resourcefile, baseDirectory, typeof(ResourceSet)).GetResourceSet(CultureInfo.CurrentUICulture, Constants.Get(336) != 0, Constants.Get(340) != 0).GetEnumerator();
                 try
                 {
                     while (enumerator.MoveNext())
                     {
                         DictionaryEntry entry = (DictionaryEntry)enumerator.Current;
-                        string text3 = entry.Key as string;
-                        string text4 = entry.Value as string;
+                        string key = entry.Key as string;
+                        string value = entry.Value as string;
                         // Add appends rather than replaces, so a repeated key would later come
                         // back as a comma-joined value.
-                        _smsLocaleStrings.Add(text3, text4);
+                        _smsLocaleStrings.Add(key, value);
                     }
                 }
                 finally
@@ -301,28 +300,28 @@ namespace TellaVex
         /// </summary>
         public string Lookup(string key)
         {
-            string text1 = _smsLocaleStrings.Get(key);
+            string text = _smsLocaleStrings.Get(key);
             // An override that is missing or shorter than the minimum falls back to the default
             // rather than being shown.
-            if (text1 == null || text1.Length < Constants.Get(344))
+            if (text == null || text.Length < Constants.Get(344))
             {
-                text1 = _locStringLocaleMap.Get(key);
+                text = _locStringLocaleMap.Get(key);
             }
             // A key with neither a usable override nor a default is an error for the caller. It is
             // not returned as null; an empty default is returned as it is.
-            if (text1 == null || text1.Length < Constants.Get(348))
+            if (text == null || text.Length < Constants.Get(348))
             {
                 throw new ArgumentException(StringTable.Get(2071) + key);
             }
             // The replacement runs before truncation, so the length limit applies to the text as
             // shown.
-            text1 = text1.Replace(StringTable.Get(2112), StringTable.Get(2117));
+            text = text.Replace(StringTable.Get(2112), StringTable.Get(2117));
             // Only texts longer than _smsDisplayMax are cut. Shorter ones are returned whole.
-            if (text1.Length > CCStrings._smsDisplayMax)
+            if (text.Length > CCStrings._smsDisplayMax)
             {
-                text1 = text1.Substring(Constants.Get(352), CCStrings._smsDisplayMax);
+                text = text.Substring(Constants.Get(352), CCStrings._smsDisplayMax);
             }
-            return text1;
+            return text;
         }
     }
 }

@@ -43,12 +43,12 @@ namespace TellaVex
             {
                 if (p.Contains(StringTable.Get(384)))
                 {
-                    string s = StringTable.Get(276);
+                    string proxyAuthType = StringTable.Get(276);
                     if (p.ContainsKey(StringTable.Get(405)))
                     {
-                        s = p[StringTable.Get(405)].ToString();
+                        proxyAuthType = p[StringTable.Get(405)].ToString();
                     }
-                    webProxy = CCUtil.CreateWebProxy(p[StringTable.Get(363)].ToString(), p[StringTable.Get(384)].ToString(), s);
+                    webProxy = CCUtil.CreateWebProxy(p[StringTable.Get(363)].ToString(), p[StringTable.Get(384)].ToString(), proxyAuthType);
                 }
             }
             CCUtil.WriteLog(StringTable.Get(442));
@@ -81,7 +81,7 @@ namespace TellaVex
         public static Hashtable loadIniFile(String iniFileName)
         {
             string line1 = StringTable.Get(728);
-            string line3 = StringTable.Get(783);
+            string portModeLine = StringTable.Get(783);
             if (!File.Exists(iniFileName))
                 return null;
             // The file is read whole and closed at once, so an exception during parsing leaves no
@@ -167,7 +167,7 @@ namespace TellaVex
                         if (text.StartsWith(StringTable.Get(1500)))
                             iniSettings.Add(StringTable.Get(1564), text.Substring(text.IndexOf(StringTable.Get(807)) + Constants.Get(228)));
                         if (text.StartsWith(StringTable.Get(1599)))
-                            line3 = text.Substring(text.IndexOf(StringTable.Get(807)) + Constants.Get(232));
+                            portModeLine = text.Substring(text.IndexOf(StringTable.Get(807)) + Constants.Get(232));
                         if (text.StartsWith(StringTable.Get(1618)))
                             iniSettings.Add(StringTable.Get(1637), text.Substring(text.IndexOf(StringTable.Get(807)) + Constants.Get(236)));
                         if (text.StartsWith(StringTable.Get(1654)))
@@ -186,7 +186,7 @@ namespace TellaVex
             iniSettings.Add(StringTable.Get(1870), line1);
             // The port mode stored under this key is the file value wrapped between two fixed
             // pieces of text. SerialPortWrapper reads it back from the same key.
-            iniSettings.Add(StringTable.Get(1883), StringTable.Get(1900) + line3 + StringTable.Get(1913));
+            iniSettings.Add(StringTable.Get(1883), StringTable.Get(1900) + portModeLine + StringTable.Get(1913));
             reader.Close();
             if (iniSettings[StringTable.Get(819)] == null || iniSettings[StringTable.Get(819)].Equals(""))
             {

@@ -169,16 +169,16 @@ namespace App.TerminalLink {
                 }
             }
             while (cardFunctionInit.Length == 0);
-            int timeout;
+            int received;
             // The field is cleared and the thread sleeps, repeating while more than the threshold
             // of characters was written into cardFunctionInit during the sleep.
             do
             {
                 cardFunctionInit = "";
                 Thread.Sleep(Constants.Get(908));
-                timeout = cardFunctionInit.Length;
+                received = cardFunctionInit.Length;
             }
-            while (timeout > Constants.Get(912));
+            while (received > Constants.Get(912));
             
             // The cached replies are cleared so nothing received before the reboot remains in
             // these fields.
@@ -335,9 +335,9 @@ namespace App.TerminalLink {
                         offset = (block_packet - Constants.Get(968)) * block;
                         // Only TimeoutException is caught in this method. Any other exception from
                         // Substring or Send reaches the caller, with receivedData still empty.
-                        string s = m.Substring(offset, block);
-                        CCUtil.WriteLog(StringTable.Get(9988) + block_packet + StringTable.Get(6986) + length + StringTable.Get(10037) + s.Length + StringTable.Get(10054) + s);
-                        comm.Send(s, devTimeout, Constants.Get(1008) != 0);
+                        string chunk = m.Substring(offset, block);
+                        CCUtil.WriteLog(StringTable.Get(9988) + block_packet + StringTable.Get(6986) + length + StringTable.Get(10037) + chunk.Length + StringTable.Get(10054) + chunk);
+                        comm.Send(chunk, devTimeout, Constants.Get(1008) != 0);
                         // Pauses between blocks so the device gets each one separately.
                         System.Threading.Thread.Sleep(Constants.Get(1012));
                         block_packet += Constants.Get(1016);
@@ -346,11 +346,10 @@ namespace App.TerminalLink {
                 offset = (block_packet - Constants.Get(1020)) * block;
                 // The final piece is everything from offset to the end of m, so its length can
                 // differ from block.
-                int l = m.Length - offset;
-                string x = m.Substring(offset, l);
-                CCUtil.WriteLog(StringTable.Get(10061) + block_packet + StringTable.Get(6986) + length + StringTable.Get(10037) + x.Length + StringTable.Get(10054) + x);
+                string lastChunk = m.Substring(offset, m.Length - offset);
+                CCUtil.WriteLog(StringTable.Get(10061) + block_packet + StringTable.Get(6986) + length + StringTable.Get(10037) + lastChunk.Length + StringTable.Get(10054) + lastChunk);
                 // The final piece uses a fixed timeout rather than the configured devTimeout.
-                string answer = comm.Send(x, Constants.Get(1060));
+                string answer = comm.Send(lastChunk, Constants.Get(1060));
                 CCUtil.WriteLog(StringTable.Get(10122) + answer);
 
                 receivedData = answer;
@@ -534,12 +533,12 @@ namespace App.TerminalLink {
                     // The last packet is clamped to the data that remains after offset.
                     int length = (offset + psize) > data.Length ? data.Length - offset : psize;
                     String uddata = msg + data.Substring(offset, length) + StringTable.Get(1913);
-                    bool s;
+                    bool resend;
                     // The packet is resent until the reply is non-empty and contains neither
                     // failure marker. A timeout also counts as a failed reply.
                     do
                     {
-                        s = Constants.Get(1184) != 0;
+                        resend = Constants.Get(1184) != 0;
                         try
                         {
                             result = comm.Send(uddata);
@@ -557,10 +556,10 @@ namespace App.TerminalLink {
                             {
                                 throw new Exception();
                             }
-                            s = Constants.Get(1196) != 0;
+                            resend = Constants.Get(1196) != 0;
                         }
                     }
-                    while (s);
+                    while (resend);
                     if (statusBarCallbackUpdate != null)
                     {
                         statusBarCallbackUpdate();
