@@ -183,7 +183,7 @@ namespace App.TerminalLink
         /// status callbacks. A failed socket, a missing answer or a refusal throws
         /// SocketException.
         /// </summary>
-        public string SendBinary(string name, byte[] bytes, string key)
+        public void SendBinary(string name, byte[] bytes, string key)
         {
             string data = Convert.ToBase64String(bytes);
             string format = StringTable.Get(10739);
@@ -199,14 +199,13 @@ namespace App.TerminalLink
                 if (statusUpdate != null)
                     statusUpdate();
             }
-            return Accepted(Send(StringTable.Get(10635)));
+            Accepted(Send(StringTable.Get(10635)));
         }
 
-        private static string Accepted(string reply)
+        private static void Accepted(string reply)
         {
             if (reply.Length == 0 || reply.Contains(StringTable.Get(6425)) || reply.Contains(StringTable.Get(7640)))
                 throw new SocketException((int)SocketError.ConnectionAborted);
-            return reply;
         }
     }
 }
